@@ -4,11 +4,7 @@ using System.Diagnostics;
 using System.Threading;
 using Microsoft.Web.Services3;
 using Microsoft.Web.Services3.Design;
-using Microsoft.Web.Services3.Messaging;
-using Microsoft.Web.Services3.Referral;
-using Microsoft.Web.Services3.Security;
 using Microsoft.Web.Services3.Security.Tokens;
-using Microsoft.Web.Services3.Security.X509;
 using System.ComponentModel;
 using System.Web.Services;
 using System.Web.Services.Description;
@@ -115,6 +111,44 @@ namespace TIFQueueProcessor.MailService
                 return true;
             }
             return false;
+        }
+    }
+    
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Xml", "4.7.2053.0")]
+    [System.SerializableAttribute()]
+    [System.Xml.Serialization.XmlTypeAttribute(Namespace="http://schema.example/MailService")]
+    public enum Status {
+        
+        OK,
+    }
+    
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Web.Services", "4.7.2053.0")]
+    public delegate void SendMailCompletedEventHandler(object sender, SendMailCompletedEventArgs e);
+    
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Web.Services", "4.7.2053.0")]
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    public partial class SendMailCompletedEventArgs : System.ComponentModel.AsyncCompletedEventArgs {
+        
+        private object[] results;
+        
+        internal SendMailCompletedEventArgs(object[] results, System.Exception exception, bool cancelled, object userState) : 
+                base(exception, cancelled, userState) {
+            this.results = results;
+        }
+        
+        public Status Result {
+            get {
+                this.RaiseExceptionIfNecessary();
+                return ((Status)(this.results[0]));
+            }
+        }
+        
+        public int MailId {
+            get {
+                this.RaiseExceptionIfNecessary();
+                return ((int)(this.results[1]));
+            }
         }
     }
 }
