@@ -1,5 +1,6 @@
 using System;
 using System.Configuration;
+using System.Data;
 using System.IO;
 using System.Linq;
 using System.Xml;
@@ -29,15 +30,16 @@ namespace TIFQueueProcessor.Tests
             Execute("TRUNCATE tif_queue, mnozinovy_subjekt, zakladni_subjekt");
         }
 
-        protected static void Execute(string sql, params object[] values)
+        protected static DataTable Execute(string sql, params object[] values)
         {
             using (var conn = new NpgsqlConnection(ConfigurationManager.ConnectionStrings["TIFQueue.ConnectionString"].ConnectionString))
-            using (var cmd = new NpgsqlCommand(sql, conn))
+            using (var adapter = new NpgsqlDataAdapter(sql, conn))
             {
                 for (int i = 0; i < values.Length; i++)
-                    cmd.Parameters.AddWithValue("p" + i, values[i]);
-                conn.Open();
-                cmd.ExecuteNonQuery();
+                    adapter.SelectCommand.Parameters.AddWithValue("p" + i, values[i]);
+                var table = new DataTable();
+                adapter.Fill(table);
+                return table;
             }
         }
 
@@ -48,8 +50,12 @@ namespace TIFQueueProcessor.Tests
             return TIFQueueProcessor.EnqueueMessage(group, "CIS", "UpdateGroup", "1.0", "Request of " + group, entityId, entityType, xml, "tests");
         }
 
-        protected static System.Data.DataRow Item(int queueId) =>
-            DbAccess.GetTifQueue(0).Select("tif_queue_id = " + queueId).Single();
+        /// <summary>The queue item's row with its status and error codes.</summary>
+        protected static DataRow Item(int queueId) =>
+            Execute(@"SELECT q.*, s.code AS status_code, e.error_code FROM tif_queue q
+                      JOIN tif_queue_status s ON s.tif_queue_status_id = q.tif_queue_status_id
+                      LEFT JOIN tif_cis_error e ON e.tif_cis_error_id = q.tif_cis_error_id
+                      WHERE q.tif_queue_id = @p0", queueId).Rows[0];
 
         protected static string LastMail() =>
             File.ReadAllText(Directory.GetFiles(MailFolder).OrderBy(f => int.Parse(Path.GetFileNameWithoutExtension(f))).Last());
