@@ -15,7 +15,9 @@ namespace TIF.Connector.Net3
 
         public InvocationClient NewInvocationClient(string configFileName)
         {
-            string folder = XDocument.Load(configFileName).Root.Attribute("exchangeFolder").Value;
+            // A relative config path is taken from the program's folder, where its .config lies.
+            string configPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, configFileName);
+            string folder = XDocument.Load(configPath).Root.Attribute("exchangeFolder").Value;
             Directory.CreateDirectory(folder);
             return new InvocationClient { ExchangeFolder = folder };
         }
