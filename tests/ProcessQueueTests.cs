@@ -34,23 +34,11 @@ namespace TIFQueueProcessor.Tests
             TIFQueueProcessor.ProcessQueue();
             Assert.Equal("WAITING", Item(second)["status_code"]);
 
-            Answer(first, ".response", "<response/>");
+            Answer(first, ".response", "<response>OK</response>");
             TIFQueueProcessor.ProcessQueue();
             Assert.Equal("SUCCESS", Item(first)["status_code"]);
+            Assert.Equal("<response>OK</response>", Item(first)["response"]);
             Assert.Equal("WAITING_FOR_RESPONSE", Item(second)["status_code"]);
-        }
-
-        [Fact]
-        public void ProcessQueueStoresResponse()
-        {
-            int queueId = Enqueue("G");
-            TIFQueueProcessor.ProcessQueue();
-            Answer(queueId, ".response", "<response>OK</response>");
-
-            TIFQueueProcessor.ProcessQueue();
-
-            Assert.Equal("SUCCESS", Item(queueId)["status_code"]);
-            Assert.Equal("<response>OK</response>", Item(queueId)["response"]);
         }
 
         [Fact]

@@ -16,21 +16,18 @@ namespace TIFQueueProcessor.Tests
         [Fact]
         public void EnqueueMessageStoresWaitingItem()
         {
-            Execute("INSERT INTO mnozinovy_subjekt VALUES (10, 'Skupina 10')");
-
             int queueId = Enqueue("GCCID=10", 10);
 
             var details = DbAccess.GetMessageDetails(queueId);
             Assert.Equal("GCCID=10", details["group_identifier"]);
             Assert.Equal("ESSK_GROUP", details["entity_type_code"]);
             Assert.Equal("WAITING", Item(queueId)["status_code"]);
-            Assert.Equal("<request><group>GCCID=10</group></request>", DbAccess.GetWaitingMessages().Rows[0]["REQUEST"]);
+            Assert.Equal("<request><group>GCCID=10</group></request>", Item(queueId)["request"]);
         }
 
         [Fact]
         public void SetQueueForReprocessingMakesFailedItemWaitingAgain()
         {
-            Execute("INSERT INTO mnozinovy_subjekt VALUES (10, 'Skupina 10')");
             int queueId = Enqueue("GCCID=10");
             Execute("UPDATE tif_queue SET send_attempt_count = 3, last_send_attempt = now() WHERE tif_queue_id = @p0", queueId);
             SetStatus(queueId, TIFQueueStatus.FAILED);
@@ -46,7 +43,6 @@ namespace TIFQueueProcessor.Tests
         [Fact]
         public void SetQueueStateToSuccessReleasesNextItemOfGroup()
         {
-            Execute("INSERT INTO mnozinovy_subjekt VALUES (10, 'Skupina 10')");
             int first = Enqueue("GCCID=10"), second = Enqueue("GCCID=10");
             Assert.Equal(new[] { first }, WaitingIds());
 
