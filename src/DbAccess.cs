@@ -253,12 +253,17 @@ namespace TIFQueueProcessor
 
             DataTable ret = new DataTable();
             // The connection is already open, so Fill leaves it open. It is closed by the Dispose
-            // call below.
-            da.Fill(ret);
-
-            cmd.Dispose();
-            da.Dispose();
-            conn.Dispose();
+            // call in finally, also when Fill throws.
+            try
+            {
+                da.Fill(ret);
+            }
+            finally
+            {
+                cmd.Dispose();
+                da.Dispose();
+                conn.Dispose();
+            }
 
             return ret;
         }
@@ -283,11 +288,16 @@ namespace TIFQueueProcessor
             OracleDataAdapter da = new OracleDataAdapter(cmd);
 
             DataTable ret = new DataTable();
-            da.Fill(ret);
-
-            cmd.Dispose();
-            da.Dispose();
-            conn.Dispose();
+            try
+            {
+                da.Fill(ret);
+            }
+            finally
+            {
+                cmd.Dispose();
+                da.Dispose();
+                conn.Dispose();
+            }
 
             return ret;
         }
@@ -319,11 +329,16 @@ namespace TIFQueueProcessor
 
             DataTable dt = new DataTable();
 
-            da.Fill(dt);
-
-            cmd.Dispose();
-            da.Dispose();
-            conn.Dispose();
+            try
+            {
+                da.Fill(dt);
+            }
+            finally
+            {
+                cmd.Dispose();
+                da.Dispose();
+                conn.Dispose();
+            }
 
             DataRow ret = null;
             // This returns null when no queue item has the given id. The row returned still
@@ -385,11 +400,16 @@ namespace TIFQueueProcessor
             OracleDataAdapter da = new OracleDataAdapter(cmd);
 
             DataTable ret = new DataTable();
-            da.Fill(ret);
-
-            cmd.Dispose();
-            da.Dispose();
-            conn.Dispose();
+            try
+            {
+                da.Fill(ret);
+            }
+            finally
+            {
+                cmd.Dispose();
+                da.Dispose();
+                conn.Dispose();
+            }
 
             return ret;
         }
@@ -429,11 +449,16 @@ namespace TIFQueueProcessor
             OracleDataAdapter da = new OracleDataAdapter(cmd);
 
             DataTable ret = new DataTable();
-            da.Fill(ret);
-
-            cmd.Dispose();
-            da.Dispose();
-            conn.Dispose();
+            try
+            {
+                da.Fill(ret);
+            }
+            finally
+            {
+                cmd.Dispose();
+                da.Dispose();
+                conn.Dispose();
+            }
 
             return ret;
         }
@@ -454,11 +479,16 @@ namespace TIFQueueProcessor
             OracleDataAdapter da = new OracleDataAdapter(cmd);
 
             DataTable ret = new DataTable();
-            da.Fill(ret);
-
-            cmd.Dispose();
-            da.Dispose();
-            conn.Dispose();
+            try
+            {
+                da.Fill(ret);
+            }
+            finally
+            {
+                cmd.Dispose();
+                da.Dispose();
+                conn.Dispose();
+            }
 
             return ret;
         }
