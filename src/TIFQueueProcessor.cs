@@ -105,8 +105,7 @@ namespace TIFQueueProcessor
         {
             // Only the XML text is stored, and the creation time is the local time of this
             // machine.
-            int queueId = DbAccess.EnqueueRequest(groupIdentifier, serviceSystem, serviceName, serviceVersion, requestDescription, entityId, entityType, messageXml.InnerXml, DateTime.Now, createdBy);
-            return queueId;
+            return DbAccess.EnqueueRequest(groupIdentifier, serviceSystem, serviceName, serviceVersion, requestDescription, entityId, entityType, messageXml.InnerXml, DateTime.Now, createdBy);
         }
 
         static public void SetQueueForReprocessing(int queueId)
@@ -138,7 +137,6 @@ namespace TIFQueueProcessor
                     string serviceSystem = row["SERVICE_SYSTEM"].ToString();
                     string serviceName = row["SERVICE_NAME"].ToString();
                     string serviceVersion = row["SERVICE_VERSION"].ToString();
-                    string request = row["REQUEST"].ToString();
                     string MSGID = row["MSGID"].ToString();
                     int currentSendAttempts = Convert.ToInt32(row["SEND_ATTEMPT_COUNT"].ToString());
                     DateTime lastSendAttempt = Convert.ToDateTime(row["LAST_SEND_ATTEMPT"]);
@@ -153,9 +151,8 @@ namespace TIFQueueProcessor
 
                     Trace.TraceInformation("queueId: {0}, MSGID: {1}, tifErrorId: {2}, sendAttempts: {3}", queueId, MSGID, tifErrorId, currentSendAttempts);
 
-                    string response = null;
-                    string error = null;
-                    response = ReceiveResponse(serviceSystem, serviceName, serviceVersion, MSGID, out error);
+                    string error;
+                    string response = ReceiveResponse(serviceSystem, serviceName, serviceVersion, MSGID, out error);
                     TimeSpan offsetTime = currentTime - lastSendAttempt;
                     TimeSpan timeout = new TimeSpan(0, 0, responseTimeout);
 
@@ -361,7 +358,6 @@ namespace TIFQueueProcessor
 
         static private string SendRequest(string serviceSystem, string serviceName, string serviceVersion, string request, ref string uuid)
         {
-            string msgID = String.Empty;
             Invocation invocation = Invocation.Create(
                 GetInvocationClient(), serviceSystem, serviceName, serviceVersion);
 
@@ -377,9 +373,7 @@ namespace TIFQueueProcessor
             invocation.SetRequest(request);
             invocation.Send();
 
-            msgID = invocation.MessageID;
-
-            return msgID;
+            return invocation.MessageID;
         }
 
         /// <summary>
@@ -559,12 +553,12 @@ namespace TIFQueueProcessor
 
             private void LoadSettings()
             {
-                MaximumSendAttempts = Convert.ToInt32((ConfigurationManager.AppSettings["DefaultMaximumSendAttempts"] ?? "10").ToString());
-                SendTime = Convert.ToInt32((ConfigurationManager.AppSettings["DefaultSendTime"] ?? "1440").ToString());
+                MaximumSendAttempts = Convert.ToInt32(ConfigurationManager.AppSettings["DefaultMaximumSendAttempts"] ?? "10");
+                SendTime = Convert.ToInt32(ConfigurationManager.AppSettings["DefaultSendTime"] ?? "1440");
 
                 // ExplicitCapture means only named groups capture, so a custom pattern must name
                 // its groups G1, G2 and so on to be read.
-                var regexConfig = (ConfigurationManager.AppSettings["ErrorCodePattern"] ?? @"(\<error\:errorCode\>[^\[]*\[(?<G1>[^\]]+)\][^\<]*\<\/error\:errorCode\>)|(^\[(?<G2>ESSK_TIF_[^\]]+)\])|(\[(?<G3>ESSK_TIF_[^\]]+)\]$)").ToString();
+                var regexConfig = ConfigurationManager.AppSettings["ErrorCodePattern"] ?? @"(\<error\:errorCode\>[^\[]*\[(?<G1>[^\]]+)\][^\<]*\<\/error\:errorCode\>)|(^\[(?<G2>ESSK_TIF_[^\]]+)\])|(\[(?<G3>ESSK_TIF_[^\]]+)\]$)";
 
                 ErrorCodeRegex = new System.Text.RegularExpressions.Regex(regexConfig,
                     System.Text.RegularExpressions.RegexOptions.ExplicitCapture |
