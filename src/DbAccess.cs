@@ -100,7 +100,7 @@ namespace TIFQueueProcessor
         }
 
         /// <summary>
-        /// Inserts information about new try of sending TIT request for an item from TIF queue
+        /// Inserts information about new try of sending TIF request for an item from TIF queue
         /// </summary>
         /// <param name="aTIFQueueID">identifikátor položky ve frontě (tif_queue.tif_queue_id)</param>
         /// <param name="aMsgID">jedinečný identifikátor požadavku (tif_queue.msgid)</param>
@@ -140,16 +140,16 @@ namespace TIFQueueProcessor
         }
 
         /// <summary>
-        /// Inserts result of sending TIT request for an item from TIF queue
+        /// Inserts result of sending TIF request for an item from TIF queue
         /// </summary>
         /// <param name="aTIFQueueID">identifikátor položky ve frontě (tif_queue.tif_queue_id)</param>
-        /// <param name="aStatus">stav položky ve TIF frotě</param>
+        /// <param name="aStatus">stav položky ve TIF frontě</param>
         /// <param name="aResponse">odpověď vzdáleného systému. V případě chyby odeslání jsou odeslána data z proměnné LAST_ERROR (ukládá se do databáze XML SchemaDocument XML Schema Document + FORMAT JSON)</param>
         /// <param name="aError">Error text if queue item was not successfully processed</param>
-        /// <param name="aModifiedAt">datum a čas aktualizace - naplní se jen pokud status je jiný než WAITING (Czech: datum a čas aktualizace - naplní se jen pokud status je jiný než WAITING)</param>
-        /// <param name="aModifiedBy">uživatel nebo proces aktualizace - naplní se jen pokud status je jiný než WAITING (Czech: uživatel nebo proces aktualizace - naplní se jen pokud status je jiný než WAITING)</param>
+        /// <param name="aModifiedAt">datum a čas aktualizace - naplní se jen pokud status je jiný než WAITING</param>
+        /// <param name="aModifiedBy">uživatel nebo proces aktualizace - naplní se jen pokud status je jiný než WAITING</param>
         /// <param name="aTIFErrorID">identifikátor chyby v SUIR</param>
-        /// <param name="aSendAttemptCount">Pocuet pokatu o odeslání</param>
+        /// <param name="aSendAttemptCount">Počet pokusů o odeslání</param>
         public static void SetResponse(int aTIFQueueID, TIFQueueStatus aStatus, string aResponse, string aError, DateTime aModifiedAt, string aModifiedBy, int? aTIFErrorID = null, int? aSendAttemptCount = null)
         {
             OracleConnection conn = GetConnection();
@@ -157,7 +157,7 @@ namespace TIFQueueProcessor
             try
             {
                 OracleCommand cmd = new OracleCommand("TIF_QUEUE_PKG.SetResponse", conn);
-                cmd.CommandType = CommandType.StoredProcedure; ;
+                cmd.CommandType = CommandType.StoredProcedure;
                 cmd.Parameters.Add("aTIFQueueID", OracleDbType.Int32, aTIFQueueID, ParameterDirection.Input);
                 // The enum member name is passed as the status code. TIFQueueStatus member names
                 // must match the codes in tif_queue_status, such as WAITING and SUCCESS, which the
@@ -204,7 +204,7 @@ namespace TIFQueueProcessor
                 // The queue item is identified only by id. Who made the change and when are passed
                 // through for the package to record.
                 OracleCommand cmd = new OracleCommand("TIF_QUEUE_PKG.SetQueueForReprocessing", conn);
-                cmd.CommandType = CommandType.StoredProcedure; ;
+                cmd.CommandType = CommandType.StoredProcedure;
                 cmd.Parameters.Add("aTIFQueueID", OracleDbType.Int32, aTIFQueueID, ParameterDirection.Input);
                 cmd.Parameters.Add("aModifiedAt", OracleDbType.Date, aModifiedAt, ParameterDirection.Input);
                 cmd.Parameters.Add("aModifiedBy", OracleDbType.Varchar2, aModifiedBy, ParameterDirection.Input);
